@@ -177,6 +177,7 @@ namespace EchonetDevice
         private void Write(IPAddress from, EchonetPacket request, Dictionary<byte, byte[]> values)
         {
             var settable = EchonetUtil.EchoToProperties(values[PROPERTY_SET_MAP]);
+            var announcing = EchonetUtil.EchoToProperties(values[PROPERTY_ANNOUNCE_MAP]);
             bool accepted = request.Data.All(x => settable.Contains(x.EPC));
             var response = Reply(request, accepted ? ServiceCode.Set_Res : ServiceCode.SetC_SNA);
             var announced = new EchonetPacket { SEOJ = request.DEOJ, DEOJ = NODE_PROFILE, ESV = ServiceCode.INF };
@@ -187,7 +188,7 @@ namespace EchonetDevice
                 {
                     bool changed = !values[data.EPC].SequenceEqual(data.EDT);
                     values[data.EPC] = data.EDT;
-                    if (changed && EchonetUtil.EchoToProperties(values[PROPERTY_ANNOUNCE_MAP]).Contains(data.EPC))
+                    if (changed && announcing.Contains(data.EPC))
                     {
                         announced.AddEchonetData(data);
                     }
