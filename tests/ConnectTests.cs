@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace CaoProv.EchonetLite.Tests
@@ -25,6 +26,15 @@ namespace CaoProv.EchonetLite.Tests
             Assert.Throws<ArgumentException>(() => Connect("ObjectCode=0x013001,Address=127.0.0.9,Timeout=300"));
             Assert.InRange(watch.ElapsedMilliseconds, 300, 3000);
             Assert.False(NodeAnswers());
+
+            // The IPv6 group cannot be joined on an interface address; the socket is closed again,
+            // so another can bind the port (Mono sets ReuseAddress on every socket, so it is unset).
+            Assert.ThrowsAny<SocketException>(() => new CaoManagedProvController().Connect("ECHONETLite", "MyIP=::1"));
+            using (var socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp))
+            {
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                socket.Bind(new IPEndPoint(IPAddress.IPv6Loopback, 3610));
+            }
 
             StartNode("127.0.0.2");
             Assert.Equal("Home air conditioner", Connect(AIR_CONDITIONER_2).Help);

@@ -353,7 +353,10 @@ namespace CaoProv.EchonetLite.Protocol
             // Only packets whose source address and SEOJ match this device are handled, and only
             // while someone is subscribed; the manager raises this event for every device it
             // serves.
-            if (e.Address.Equals(this.Node.NodeAddress) && e.Packet.SEOJ == this.ObjectCode && _propertyChanged != null)
+            // The handlers are read once, so a last unsubscribe on another thread cannot empty
+            // the field between the check and the calls.
+            var propertyChanged = _propertyChanged;
+            if (e.Address.Equals(this.Node.NodeAddress) && e.Packet.SEOJ == this.ObjectCode && propertyChanged != null)
             {
                 // Returns at once after the first build; it is here so a device whose map was
                 // never built still converts values.
@@ -389,7 +392,7 @@ namespace CaoProv.EchonetLite.Protocol
                         }
 
                         // The event fires once for each property in the packet.
-                        _propertyChanged(this, new PropertyChangedEventArgs(this, data.EPC, value));
+                        propertyChanged(this, new PropertyChangedEventArgs(this, data.EPC, value));
                     }
                 }
             }
@@ -484,6 +487,9 @@ namespace CaoProv.EchonetLite.Protocol
                         catch (Exception ex)
                         {
                             Logger.GetLogger("CAO").LogEvent(LogLevel.Error, Marshal.GetHRForException(ex), "[CaoProv.ECHONETLite] Setting data load failed. Path:{0}\n{1}", filename, ex);
+                            // A file that fails to load or holds another class code yields
+                            // nothing, so the next directory is tried.
+                            settings = null;
                         }
 
                         // The directories are tried in priority order, and the first one that

@@ -77,7 +77,17 @@ namespace CaoProv.EchonetLite.Protocol
             }
             //Socket生成
             _client = new UdpClient(new IPEndPoint(myIpAddress, ECHONET_PORT));
-            _client.JoinMulticastGroup(_multicastAddress, myIpAddress);
+            try
+            {
+                _client.JoinMulticastGroup(_multicastAddress, myIpAddress);
+            }
+            catch
+            {
+                // A failed join closes the socket again, so nothing stays bound and Open can run
+                // again.
+                Close();
+                throw;
+            }
             // Disables loopback so this host does not receive its own multicast frames.
             _client.MulticastLoopback = false;
             //受信プロセスを起動します。
@@ -148,7 +158,18 @@ namespace CaoProv.EchonetLite.Protocol
                 // while a receive may still finish.
                 var udpClient = (UdpClient)asyncResult.AsyncState;
                 IPEndPoint remoteip = null;
-                var datagram = udpClient.EndReceive(asyncResult, ref remoteip);
+                byte[] datagram;
+                try
+                {
+                    datagram = udpClient.EndReceive(asyncResult, ref remoteip);
+                }
+                catch (SocketException)
+                {
+                    // A receive error, such as a reset after a send to a node that does not listen,
+                    // ends only this receive: the next one is armed, and the error is logged below.
+                    udpClient.BeginReceive(ReceiveProc, udpClient);
+                    throw;
+                }
                 // A bad frame or a throwing handler is logged and swallowed so one datagram cannot
                 // stop the receive loop.
                 try

@@ -155,13 +155,14 @@ namespace CaoProv.EchonetLite.Protocol
                 };
                 try
                 {
+                    byte[] location = _location;
                     foreach (var data in e.Packet.Data)
                     {
                         if ( data.EPC == 0x81)
                         {
                             // The array is stored as received. Later Get 0x81 replies return this
                             // same array.
-                            _location = data.EDT;
+                            location = data.EDT;
                         }
                         else
                         {
@@ -169,6 +170,8 @@ namespace CaoProv.EchonetLite.Protocol
                         }
                         res.AddEchonetData(new EchonetData(data.EPC, null));
                     }
+                    // The location changes only once every property in the request is accepted.
+                    _location = location;
                 }
                 catch (NotSupportedException)
                 {
@@ -177,7 +180,7 @@ namespace CaoProv.EchonetLite.Protocol
                         TID = e.Packet.TID,
                         SEOJ = e.Packet.DEOJ,
                         DEOJ = e.Packet.SEOJ,
-                        ESV = ServiceCode.SetC_SNA
+                        ESV = e.Packet.ESV == ServiceCode.SetI ? ServiceCode.SetI_SNA : ServiceCode.SetC_SNA
                     };
                 }
                 catch (Exception ex)
@@ -188,11 +191,12 @@ namespace CaoProv.EchonetLite.Protocol
                         TID = e.Packet.TID,
                         SEOJ = e.Packet.DEOJ,
                         DEOJ = e.Packet.SEOJ,
-                        ESV = ServiceCode.SetC_SNA
+                        ESV = e.Packet.ESV == ServiceCode.SetI ? ServiceCode.SetI_SNA : ServiceCode.SetC_SNA
                     };
                 }
-                // SetI expects no reply, so only SetC sends one.
-                if (e.Packet.ESV == ServiceCode.SetC)
+                // SetI expects a reply only when it fails, so SetC always sends one and SetI only
+                // its SNA.
+                if (e.Packet.ESV == ServiceCode.SetC || res.ESV != ServiceCode.Set_Res)
                 {
                     _client.Send(e.Address, res);
                 }

@@ -134,7 +134,8 @@ namespace CaoProv.EchonetLite.Protocol
                                 value = new byte[] { 0x00, 0x00, 0x01 };
                                 break;
                             case 0xD4:
-                                value = new byte[] { 0x00, 0x01 };
+                                // The class count includes the node profile class itself.
+                                value = new byte[] { 0x00, 0x02 };
                                 break;
                             case 0xD5:
                             case 0xD6:
@@ -213,16 +214,16 @@ namespace CaoProv.EchonetLite.Protocol
                     }
                 }
             }
-            else if (e.Packet.ESV == ServiceCode.SetC)
+            else if (e.Packet.ESV == ServiceCode.SetC || e.Packet.ESV == ServiceCode.SetI)
             {
-                // No properties are writable here, so every SetC gets SetC_SNA that echoes each
-                // requested code with no data.
+                // No properties are writable here, so every SetC gets SetC_SNA, and every SetI
+                // SetI_SNA, that echoes each requested code with no data.
                 var res = new EchonetPacket
                 {
                     TID = e.Packet.TID,
                     SEOJ = e.Packet.DEOJ,
                     DEOJ = e.Packet.SEOJ,
-                    ESV = ServiceCode.SetC_SNA // return error for all property
+                    ESV = e.Packet.ESV == ServiceCode.SetI ? ServiceCode.SetI_SNA : ServiceCode.SetC_SNA // return error for all property
                 };
                 foreach (var data in e.Packet.Data)
                 {
