@@ -34,7 +34,7 @@ namespace CaoProv.EchonetLite
         /// Set once this instance has added to a manager's reference count, so a release decrements
         /// at most once per connect.
         /// </summary>
-        bool _refCountInclemented;
+        bool _refCountIncremented;
 
         private class ManagerInfo
         {
@@ -182,7 +182,7 @@ namespace CaoProv.EchonetLite
                     };
                 }
                 _managerMap[myIp].RefCount++;
-                _refCountInclemented = true;
+                _refCountIncremented = true;
                 return _managerMap[myIp].Manager;
             }
         }
@@ -227,14 +227,14 @@ namespace CaoProv.EchonetLite
                 {
                     // Covers a connect that failed before InitManager, and a second release;
                     // either way the count is left unchanged.
-                    if (!_refCountInclemented)
+                    if (!_refCountIncremented)
                     {
                         return;
                     }
                     if (_managerMap.ContainsKey(myIp))
                     {
                         _managerMap[myIp].RefCount--;
-                        _refCountInclemented = false;
+                        _refCountIncremented = false;
                         // The last user stops, disposes and unmaps the manager; the next connect
                         // on that address starts a new one.
                         if (_managerMap[myIp].RefCount == 0)

@@ -124,7 +124,7 @@ namespace CaoProv.EchonetLite
         /// First byte is the unit, followed by a 4-byte big-endian count. For example 0x42 followed
         /// by 10 gives "10m".
         /// </summary>
-        public static string EchoToEllapseTime(byte[] data)
+        public static string EchoToElapsedTime(byte[] data)
         {
             if (data.Length != 5) { throw new FormatException(); }
             var dt = (UInt32)EchoToIntegerSingle<UInt32>(data.Skip(1).ToArray());

@@ -69,9 +69,9 @@ namespace CaoProv.EchonetLite.Tests
             Assert.Throws<FormatException>(() => EchonetUtil.TimeToEcho("9"));
             Assert.Throws<ArgumentException>(() => EchonetUtil.TimeToEcho(905));
 
-            Assert.Equal("10m", EchonetUtil.EchoToEllapseTime(new byte[] { 0x42, 0, 0, 0, 10 }));
-            Assert.Equal("258D", EchonetUtil.EchoToEllapseTime(new byte[] { 0x44, 0, 0, 1, 2 }));
-            Assert.Throws<FormatException>(() => EchonetUtil.EchoToEllapseTime(new byte[] { 0x45, 0, 0, 0, 10 }));
+            Assert.Equal("10m", EchonetUtil.EchoToElapsedTime(new byte[] { 0x42, 0, 0, 0, 10 }));
+            Assert.Equal("258D", EchonetUtil.EchoToElapsedTime(new byte[] { 0x44, 0, 0, 1, 2 }));
+            Assert.Throws<FormatException>(() => EchonetUtil.EchoToElapsedTime(new byte[] { 0x45, 0, 0, 0, 10 }));
         }
 
         [Fact]

@@ -687,7 +687,7 @@ namespace CaoProv.EchonetLite.Protocol
                 case EchoValueType.String: return EchonetUtil.EchoToString(data);
                 case EchoValueType.Date: return EchonetUtil.EchoToDate(data);
                 case EchoValueType.Time: return EchonetUtil.EchoToTime(data);
-                case EchoValueType.Elapsed: return EchonetUtil.EchoToEllapseTime(data);
+                case EchoValueType.Elapsed: return EchonetUtil.EchoToElapsedTime(data);
                 case EchoValueType.PropertyMap: return EchonetUtil.EchoToProperties(data);
 
                 // Any value type not listed here throws NotSupportedException, which

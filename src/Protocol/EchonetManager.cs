@@ -170,14 +170,14 @@ namespace CaoProv.EchonetLite.Protocol
                                     profile = _idMap[id];
                                     _nodeMap.Remove(profile.NodeAddress);
 
-                                    profile.SetProifleInfo(e.Address, data.EDT);
+                                    profile.SetProfileInfo(e.Address, data.EDT);
                                     _nodeMap[e.Address] = profile;
                                 }
                                 else
                                 {
                                     if (_nodeMap.ContainsKey(e.Address))
                                     {
-                                        _nodeMap[e.Address].SetProifleInfo(e.Address, data.EDT);
+                                        _nodeMap[e.Address].SetProfileInfo(e.Address, data.EDT);
                                         _idMap[id] = _nodeMap[e.Address];
                                     }
                                     else
@@ -259,7 +259,7 @@ namespace CaoProv.EchonetLite.Protocol
         {
             var ret = new RemoteNodeProfile();
             ret.Init(ret, OBJECT_CODE_NODE_PROFILE, this);
-            ret.SetProifleInfo(address, id);
+            ret.SetProfileInfo(address, id);
             ret.DeviceMap[OBJECT_CODE_NODE_PROFILE] = ret;
             return ret;
         }

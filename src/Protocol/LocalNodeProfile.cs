@@ -38,13 +38,13 @@ namespace CaoProv.EchonetLite.Protocol
                 {
                     return id;
                 }
-                byte[] physAddres = null;
+                byte[] physAddress = null;
 
                 // With a wildcard bind, the first interface is used because there is no address to
                 // match against.
                 if (ep.Address.Equals(IPAddress.Any) || ep.Address.Equals(IPAddress.IPv6Any))
                 {
-                    physAddres = ifs[0].GetPhysicalAddress().GetAddressBytes();
+                    physAddress = ifs[0].GetPhysicalAddress().GetAddressBytes();
                 }
                 else
                 {
@@ -52,14 +52,14 @@ namespace CaoProv.EchonetLite.Protocol
                     {
                         if (network.GetIPProperties().UnicastAddresses.Select(x => x.Address).Contains(ep.Address))
                         {
-                            physAddres = network.GetPhysicalAddress().GetAddressBytes();
+                            physAddress = network.GetPhysicalAddress().GetAddressBytes();
                             break;
                         }
                     }
                 }
-                if (physAddres != null)
+                if (physAddress != null)
                 {
-                    Array.Copy(physAddres, 0, id, id.Length - physAddres.Length, physAddres.Length);
+                    Array.Copy(physAddress, 0, id, id.Length - physAddress.Length, physAddress.Length);
                 }
             }
             catch 

@@ -29,7 +29,7 @@ namespace CaoProv.EchonetLite.Protocol
         /// <summary>
         /// The ID may be null until the node answers the identification-number request.
         /// </summary>
-        public void SetProifleInfo(IPAddress address, byte[] id)
+        public void SetProfileInfo(IPAddress address, byte[] id)
         {
             NodeAddress = address;
             IdentificationNumber = id;
