@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using CaoProv.EchonetLite.Protocol;
 using Xunit;
 
 namespace CaoProv.EchonetLite.Tests
@@ -33,7 +34,7 @@ namespace CaoProv.EchonetLite.Tests
             using (var socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp))
             {
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
-                socket.Bind(new IPEndPoint(IPAddress.IPv6Loopback, 3610));
+                socket.Bind(new IPEndPoint(IPAddress.IPv6Loopback, EchonetUDPClient.ECHONET_PORT));
             }
 
             StartNode("127.0.0.2");

@@ -20,10 +20,10 @@ namespace CaoProv.EchonetLite.Tests
         public Peer()
         {
             var address = IPAddress.Parse("127.0.0.4");
-            _unicast = new UdpClient(new IPEndPoint(address, 3610));
+            _unicast = new UdpClient(new IPEndPoint(address, EchonetUDPClient.ECHONET_PORT));
             _multicast = new UdpClient();
             _multicast.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            _multicast.Client.Bind(new IPEndPoint(MULTICAST, 3610));
+            _multicast.Client.Bind(new IPEndPoint(MULTICAST, EchonetUDPClient.ECHONET_PORT));
             _multicast.JoinMulticastGroup(MULTICAST, address);
             _unicast.Client.ReceiveTimeout = _multicast.Client.ReceiveTimeout = 1000;
         }
@@ -33,7 +33,7 @@ namespace CaoProv.EchonetLite.Tests
             var request = new EchonetPacket { TID = 7, SEOJ = CONTROLLER, DEOJ = deoj, ESV = esv };
             request.AddEchonetData(new EchonetData(epc, edt.Length > 0 ? edt : null));
             var datagram = request.ToDatagram();
-            _unicast.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Parse("127.0.0.1"), 3610));
+            _unicast.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Parse("127.0.0.1"), EchonetUDPClient.ECHONET_PORT));
         }
 
         /// <summary>

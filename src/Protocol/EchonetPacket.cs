@@ -84,7 +84,7 @@ namespace CaoProv.EchonetLite.Protocol
             using (var memStream = new MemoryStream(data))
             {
                 //EHDを読み取り
-                if (memStream.ReadByte() != 0x10 || memStream.ReadByte() != 0x81) throw new FormatException();
+                if (memStream.ReadByte() != EHD[0] || memStream.ReadByte() != EHD[1]) throw new FormatException();
                 // Field order must match ToDatagram: EHD, TID(2), SEOJ(3), DEOJ(3), ESV, OPC, then
                 // OPC repetitions of EPC, PDC, EDT.
                 this.TID = ReadUshort(memStream, 2);
@@ -167,7 +167,7 @@ namespace CaoProv.EchonetLite.Protocol
         public byte[] ToDatagram()
         {
             var data = new List<byte>();
-            data.AddRange(new byte[] { 0x10, 0x81 });
+            data.AddRange(EHD);
             //TID
             data.AddRange(ToBigEndianData(this.TID, 2));
             //SEOJ
