@@ -193,7 +193,7 @@ namespace CaoProv.EchonetLite
         /// </summary>
         private void Device_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            FireOnMessage(new CaoManagedProvMessage((int)e.PropertyCode, e.Value), 0);
+            FireOnMessage(new CaoManagedProvMessage(e.PropertyCode, e.Value), 0);
         }
 
         protected override void FinalDisconnect()

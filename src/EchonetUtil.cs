@@ -110,7 +110,7 @@ namespace CaoProv.EchonetLite
         public static DateTime EchoToDate(byte[] data)
         {
             if (data.Length != 4) { throw new FormatException(); }
-            return new DateTime((int)(UInt16)EchoToIntegerSingle<UInt16>(data.Take(2).ToArray()), data[2], data[3]);
+            return new DateTime((UInt16)EchoToIntegerSingle<UInt16>(data.Take(2).ToArray()), data[2], data[3]);
         }
         /// <summary>
         /// Layout is hour byte and minute byte, shown as "HH:mm" with no range check on read.

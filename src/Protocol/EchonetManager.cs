@@ -73,7 +73,7 @@ namespace CaoProv.EchonetLite.Protocol
 
             // The constructor subscribes itself and a LocalController to the client and multicasts
             // its instance list. Keeping the reference is not needed for it to keep answering.
-            var localProfile = new LocalNodeProfile(_client);
+            new LocalNodeProfile(_client);
 
             // The identification number is requested last, after the local node's handlers are
             // attached, so replies are handled by code that is already listening.

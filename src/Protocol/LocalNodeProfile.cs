@@ -78,7 +78,7 @@ namespace CaoProv.EchonetLite.Protocol
 
             _identifierNumber = CreateIdentifierNumber(_client.LocalEndPoint as IPEndPoint);
 
-            var controller = new LocalController(_client);
+            new LocalController(_client);
 
             // The startup announcement is best effort. A send failure must not stop construction.
             try
