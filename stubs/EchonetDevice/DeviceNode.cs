@@ -20,7 +20,6 @@ namespace EchonetDevice
     {
         public const uint NODE_PROFILE = 0x0EF001;
         public const uint AIR_CONDITIONER = 0x013001;
-        private const int ECHONET_PORT = 3610;
         private const byte PROPERTY_ANNOUNCE_MAP = 0x9D;
         private const byte PROPERTY_SET_MAP = 0x9E;
         private static readonly byte[] MAKER_CODE = { 0xFF, 0xFF, 0xFF };
@@ -67,10 +66,10 @@ namespace EchonetDevice
                 { 0xBB, new byte[] { 22 } },
             };
 
-            _unicast = new UdpClient(new IPEndPoint(address, ECHONET_PORT));
+            _unicast = new UdpClient(new IPEndPoint(address, EchonetUDPClient.ECHONET_PORT));
             _multicast = new UdpClient();
             _multicast.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            _multicast.Client.Bind(new IPEndPoint(MULTICAST_ADDRESS, ECHONET_PORT));
+            _multicast.Client.Bind(new IPEndPoint(MULTICAST_ADDRESS, EchonetUDPClient.ECHONET_PORT));
             _multicast.JoinMulticastGroup(MULTICAST_ADDRESS, address);
             foreach (var client in new[] { _unicast, _multicast })
             {
@@ -215,7 +214,7 @@ namespace EchonetDevice
         private void Send(IPAddress to, EchonetPacket packet)
         {
             var datagram = packet.ToDatagram();
-            _unicast.Send(datagram, datagram.Length, new IPEndPoint(to, ECHONET_PORT));
+            _unicast.Send(datagram, datagram.Length, new IPEndPoint(to, EchonetUDPClient.ECHONET_PORT));
         }
     }
 }
